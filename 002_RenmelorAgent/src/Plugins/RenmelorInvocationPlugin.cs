@@ -3,8 +3,9 @@ using System;
 using Renmelor.Agent.Context;
 using Renmelor.Agent.Core;
 using Renmelor.Agent.Core.Logging;
-using Renmelor.Agent.Instrumentation.HTTP;
+using Renmelor.Agent.Lambda.Instrumentation.HTTP;
 using Renmelor.Agent.Lambda.Core;
+using Renmelor.Agent.Lambda.Instrumentation.AWS.Lambda;
 
 namespace Renmelor.Agent.Plugins
 {

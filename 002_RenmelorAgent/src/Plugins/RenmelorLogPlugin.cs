@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-using Renmelor.Agent.Config;
+using Renmelor.Agent.Lambda.Config;
 using Renmelor.Agent.Context;
 using Renmelor.Agent.Core;
 using Renmelor.Agent.Lambda.Log;
@@ -130,7 +130,7 @@ namespace Renmelor.Agent.Plugins
             if (shouldTrace)
             {
                 var context = ExecutionContextManager.GetExecutionContext();
-                context.Logs.Add(LogSupport.BuildRenmelorLog(str, "INFO", LogLevel.INFO, "STDOUT"));
+                context.Logs.Add(LogSupport.BuildRenmelorLog(str, "INFO", (int)LogLevel.INFO, "STDOUT"));
 
                 // Captured text is also sent to the Lambda log, because the shim stops it from
                 // reaching the real stdout.
@@ -165,7 +165,7 @@ namespace Renmelor.Agent.Plugins
             }
 
             var context = ExecutionContextManager.GetExecutionContext();
-            context.Logs.Add(LogSupport.BuildRenmelorLog(e.Value, "ERROR", LogLevel.ERROR, "STDERR"));
+            context.Logs.Add(LogSupport.BuildRenmelorLog(e.Value, "ERROR", (int)LogLevel.ERROR, "STDERR"));
 
             if (LambdaUtils.IsRunningOnAWS())
             {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-using Renmelor.Agent.Config;
+using Renmelor.Agent.Lambda.Config;
 using Renmelor.Agent.Context;
 using Renmelor.Agent.Core;
 using Renmelor.Agent.Lambda.Core;

@@ -4,7 +4,8 @@ using Renmelor.Agent.Context;
 using Renmelor.Agent.Core;
 using Renmelor.Agent.Core.Logging;
 using Renmelor.Agent.Lambda.Core;
-using Renmelor.Agent.Trace;
+using Renmelor.Agent.Lambda.Instrumentation.AWS.Lambda;
+using Renmelor.Agent.Lambda.Trace;
 
 namespace Renmelor.Agent.Plugins
 {

@@ -7,7 +7,6 @@ using Renmelor.Agent.Log.Model;
 using Renmelor.Agent.Lambda.Config;
 using Renmelor.Agent.Lambda.Core;
 using Renmelor.Agent.Core.Logging;
-using Renmelor.Agent.Core.Util;
 using Amazon.Lambda.Core;
 
 namespace Renmelor.Agent.Lambda.Log

@@ -6,7 +6,6 @@ using Renmelor.Agent.Log.Model;
 using Renmelor.Agent.Lambda.Config;
 using Renmelor.Agent.Lambda.Core;
 using Renmelor.Agent.Core.Logging;
-using Renmelor.Agent.Core.Util;
 using System.Collections.Generic;
 using Amazon.Lambda.Core;
 

@@ -1,14 +1,14 @@
 using Microsoft.AspNetCore.Http;
-using Renmelor.Agent.Config;
+using Renmelor.Agent.Lambda.Config;
 using Renmelor.Agent.Context;
 using Renmelor.Agent.Core;
 using Renmelor.Agent.Core.Logging;
 using Renmelor.Agent.Core.Property;
-using Renmelor.Agent.Instrumentation.HTTP;
+using Renmelor.Agent.Lambda.Instrumentation.HTTP;
 using Renmelor.Agent.Lambda.Core;
-using Renmelor.Agent.Rest;
+using Renmelor.Agent.Lambda.Rest;
 using Renmelor.Agent.Trace.Span;
-using Renmelor.Agent.Trace.TraceSupport;
+using Renmelor.Agent.Lambda.Trace;
 using Renmelor.Agent.Wrapper.Core;
 
 namespace Renmelor.Agent.Wrapper.ASP

@@ -1,17 +1,16 @@
 using Amazon.Lambda.Core;
 using System;
-using Renmelor.Agent.Config;
+using Renmelor.Agent.Lambda.Config;
 using Renmelor.Agent.Context;
 using Renmelor.Agent.Core;
 using Renmelor.Agent.Core.Logging;
 using Renmelor.Agent.Core.Property;
-using Renmelor.Agent.Instrumentation.HTTP;
+using Renmelor.Agent.Lambda.Instrumentation.HTTP;
 using Renmelor.Agent.Lambda.Core;
-using Renmelor.Agent.Probe.Invocation;
-using Renmelor.Agent.Rest;
-using Renmelor.Agent.Trace.Sampler;
+using Renmelor.Agent.Lambda.Instrumentation.AWS.Lambda;
+using Renmelor.Agent.Lambda.Rest;
 using Renmelor.Agent.Trace.Span;
-using Renmelor.Agent.Trace.TraceSupport;
+using Renmelor.Agent.Lambda.Trace;
 
 namespace Renmelor.Agent.Wrapper.Core
 {
@@ -34,14 +33,14 @@ namespace Renmelor.Agent.Wrapper.Core
                 foreach (IRenmelorSpan span in executionContext.Spans)
                 {
                     logger.LogDebug("<Trace> Reporting span:", RenmelorSerializer.Serialize((StandardRenmelorSpan)span));
-                    Reporter.Report(span);
+                    TraceSupport.Reporter.Report(span);
                 }
             }
         }
 
         public void addInvocationToReportData(ExecutionContext executionContext)
         {
-            Reporter.Report(executionContext.InvocationData);
+            TraceSupport.Reporter.Report(executionContext.InvocationData);
         }
 
         public abstract void startTrace(PluginContext pluginContext, ExecutionContext executionContext);

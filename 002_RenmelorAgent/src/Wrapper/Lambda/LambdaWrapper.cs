@@ -7,17 +7,14 @@ using System.Threading.Tasks;
 using Amazon.Lambda.Core;
 using Amazon.Lambda.Serialization.SystemTextJson;
 using Newtonsoft.Json.Linq;
-using Renmelor.Agent.Config;
+using Renmelor.Agent.Lambda.Config;
 using Renmelor.Agent.Context;
 using Renmelor.Agent.Core;
 using Renmelor.Agent.Core.Logging;
 using Renmelor.Agent.Core.Property;
-using Renmelor.Agent.Data;
 using Renmelor.Agent.Lambda.Core;
 using Renmelor.Agent.Plugins;
-using Renmelor.Agent.Plugins.Invocation;
-using Renmelor.Agent.Transaction;
-using Renmelor.Agent.Trace.TraceSupport;
+using Renmelor.Agent.Lambda.Trace;
 using ExecutionContext = Renmelor.Agent.Context.ExecutionContext;
 
 namespace Renmelor.Agent.Wrapper.Lambda
@@ -72,7 +69,7 @@ namespace Renmelor.Agent.Wrapper.Lambda
                 // reports.
                 if (RenmelorLambdaRequestUtil.IsEmptyRequest(powerToolsLoggerWorkaroundRequest, lambdaContext))
                 {
-                    RenmelorLambdaRequestUtil.OnEmptyRequest(powerToolsLoggerWorkaroundRequest, (global::Renmelor.Agent.Lambda.Core.LambdaContext)lambdaContext);
+                    RenmelorLambdaRequestUtil.OnEmptyRequest(powerToolsLoggerWorkaroundRequest, (global::Renmelor.Agent.Lambda.Core.LambdaContext)executionContext.OriginalContext);
                     // Empty request indicates the end of invocation
                     return null;
                 }

@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Renmelor.Agent.Config;
+using Renmelor.Agent.Lambda.Config;
 using Renmelor.Agent.Context;
 using Renmelor.Agent.Core;
-using Renmelor.Agent.Instrumentation.HTTP;
+using Renmelor.Agent.Lambda.Instrumentation.HTTP;
 using Renmelor.Agent.Lambda.Core;
 using Renmelor.Agent.Plugins;
 using ExecutionContext = Renmelor.Agent.Context.ExecutionContext;

@@ -13,7 +13,6 @@ using Renmelor.Agent.Lambda.Trace;
 using Renmelor.Agent.Trace;
 using Renmelor.Agent.Trace.Model;
 using Renmelor.Agent.Trace.Span;
-using Renmelor.Agent.Trace.Util;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Amazon.Runtime.Internal;
+using Amazon.Runtime.Internal.Transform;
 using Renmelor.Agent.Core.Property;
 using Renmelor.Agent.Lambda.Config;
 using Renmelor.Agent.Trace.Model;

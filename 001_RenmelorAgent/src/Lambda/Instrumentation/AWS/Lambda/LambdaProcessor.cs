@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Amazon.Runtime.Internal;
+using Amazon.Runtime.Internal.Transform;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -10,9 +11,8 @@ using Renmelor.Agent.Core.Property;
 using Renmelor.Agent.Lambda.Config;
 using Renmelor.Agent.Lambda.Core;
 using Renmelor.Agent.Lambda.Rest;
-using Renmelor.Agent.Lambda.Trace.TraceSupport;
+using static Renmelor.Agent.Lambda.Trace.TraceSupport;
 using Renmelor.Agent.Trace.Model;
-using Renmelor.Agent.Trace.Model.Constant;
 using Renmelor.Agent.Trace.Span;
 
 namespace Renmelor.Agent.Lambda.Instrumentation.AWS.Lambda {
@@ -22,6 +22,7 @@ namespace Renmelor.Agent.Lambda.Instrumentation.AWS.Lambda {
         public static string FUNCTION_QUALIFIER = "aws.lambda.qualifier";
         public static string INVOCATION_TYPE = "aws.lambda.invocation.type";
         public static string INVOCATION_PAYLOAD = "aws.lambda.invocation.payload";
+        public static string LAMBDA_INVOCATION_TIMEOUT = "aws.lambda.invocation.timeout";
     }
 
     /// <summary>

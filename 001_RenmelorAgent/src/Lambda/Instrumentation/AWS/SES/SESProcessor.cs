@@ -1,10 +1,10 @@
 using System;
 using Amazon.Runtime.Internal;
+using Amazon.Runtime.Internal.Transform;
 using Renmelor.Agent.Core.Property;
 using Renmelor.Agent.Lambda.Config;
 using Renmelor.Agent.Lambda.Instrumentation.AWS.Lambda;
 using Renmelor.Agent.Trace.Model;
-using Renmelor.Agent.Trace.Model.Constant;
 using Renmelor.Agent.Trace.Span;
 
 namespace Renmelor.Agent.Lambda.Instrumentation.AWS.SES {

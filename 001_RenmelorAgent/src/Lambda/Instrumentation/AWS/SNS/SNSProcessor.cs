@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 using Amazon.Runtime.Internal;
+using Amazon.Runtime.Internal.Transform;
 using Newtonsoft.Json;
 using OpenTracing.Propagation;
 using Renmelor.Agent.Core.Property;
 using Renmelor.Agent.Lambda.Config;
-using Renmelor.Agent.Lambda.Trace.TraceSupport;
+using static Renmelor.Agent.Lambda.Trace.TraceSupport;
 using Renmelor.Agent.Trace.Model;
-using Renmelor.Agent.Trace.Model.Constant;
 using Renmelor.Agent.Trace.Span;
 
 namespace Renmelor.Agent.Lambda.Instrumentation.AWS.SNS {
