@@ -8,31 +8,20 @@ namespace Renmelor.Agent.Lambda.Core
     /// <summary>
     /// Collects the monitoring data of the current invocation or request until it is sent. The
     /// collection is kept per async flow: ClearReports starts a new one for the current flow, and
-    /// tasks started from it add to that one.
+    /// tasks started from it add to that one. Data reported where no collection was started, outside
+    /// any invocation or request, is dropped.
     /// </summary>
     public class Reporter : IMonitoringDataReporter<IMonitoringData>
     {
         private readonly AsyncLocal<List<IMonitoringData>> reports = new AsyncLocal<List<IMonitoringData>>();
 
-        private List<IMonitoringData> Reports
-        {
-            get
-            {
-                if (reports.Value == null)
-                {
-                    reports.Value = new List<IMonitoringData>();
-                }
-                return reports.Value;
-            }
-        }
-
         public void Report(IMonitoringData data)
         {
-            if (data == null)
+            List<IMonitoringData> list = reports.Value;
+            if (data == null || list == null)
             {
                 return;
             }
-            List<IMonitoringData> list = Reports;
             lock (list)
             {
                 list.Add(data);
@@ -44,7 +33,11 @@ namespace Renmelor.Agent.Lambda.Core
         /// </summary>
         public List<IMonitoringData> TakeReports()
         {
-            List<IMonitoringData> list = Reports;
+            List<IMonitoringData> list = reports.Value;
+            if (list == null)
+            {
+                return new List<IMonitoringData>();
+            }
             lock (list)
             {
                 var taken = new List<IMonitoringData>(list);
