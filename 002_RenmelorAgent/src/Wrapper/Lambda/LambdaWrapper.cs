@@ -171,7 +171,7 @@ namespace Renmelor.Agent.Wrapper.Lambda
             {
                 InvocationSupport.SetError(e);
                 logger.LogError(e, "<RenmelorLambdaWrapper> client code exception");
-                throw e.GetBaseException();
+                throw e.InnerException;
             }
         }
 
