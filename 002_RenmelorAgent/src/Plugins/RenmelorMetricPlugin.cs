@@ -85,6 +85,7 @@ namespace Renmelor.Agent.Plugins
 
                 reporter.Report(metric);
             }
+            MetricSupport.Unmark();
 
         }
     }

@@ -43,6 +43,9 @@ namespace Renmelor.Agent.Tests.Support
 
         public AgentFixture()
         {
+            // Tests block pool threads (a sleeping handler, a waiting send); more ready threads keep the
+            // agent's timeout report from waiting for the pool to grow.
+            ThreadPool.SetMinThreads(16, 16);
             CollectorUrl = "http://127.0.0.1:" + FreePort() + "/";
             AwsEndpoint = "http://127.0.0.1:" + FreePort();
             Environment.SetEnvironmentVariable("renmelor_agent_apiKey", "renmelor-tests");

@@ -34,6 +34,9 @@ namespace Renmelor.Agent.Wrapper.Lambda
         private static readonly object hookLock = new object();
         private static bool hooksInitialized;
 
+        private static RenmelorRestClient restClient;
+        private static string restClientKey;
+
         /// <summary>
         /// Starts a new invocation: its own spans, reports, tags and span counter, and its context.
         /// </summary>
@@ -130,6 +133,11 @@ namespace Renmelor.Agent.Wrapper.Lambda
         /// </summary>
         public static void OnAfterInvocation(List<IRenmelorPlugin<object, object>> plugins, object response)
         {
+            // A timed-out invocation was reported by the timeout task: it is not reported twice.
+            if (InvocationSupport.Timeout)
+            {
+                return;
+            }
             ExecutionContext executionContext = ExecutionContextManager.GetExecutionContext();
             for (int i = plugins.Count - 1; i >= 0; i--)
             {
@@ -146,6 +154,10 @@ namespace Renmelor.Agent.Wrapper.Lambda
 
         public static void OnException(List<IRenmelorPlugin<object, object>> plugins, Exception exception)
         {
+            if (InvocationSupport.Timeout)
+            {
+                return;
+            }
             ExecutionContext executionContext = ExecutionContextManager.GetExecutionContext();
             for (int i = plugins.Count - 1; i >= 0; i--)
             {
@@ -175,13 +187,18 @@ namespace Renmelor.Agent.Wrapper.Lambda
             try
             {
                 RenmelorConfig config = RenmelorConfigProvider.GetRenmelorConfig();
-                var client = new RenmelorRestClient(config.ReportRestBaseUrl, config.ApiKey);
+                // One client (and so one HttpClient) serves every send while the address and key stay.
+                if (restClient == null || restClientKey != config.ApiKey || restClient.BaseUrl != new Uri(config.ReportRestBaseUrl))
+                {
+                    restClient = new RenmelorRestClient(config.ReportRestBaseUrl, config.ApiKey);
+                    restClientKey = config.ApiKey;
+                }
                 var request = new RenmelorRestRequest(REPORT_RESOURCE_URI)
                 {
                     Method = RenmelorRestMethod.POST,
                     Body = reports
                 };
-                IRenmelorRequestResult result = client.ExecutePostAsync(request).GetAwaiter().GetResult();
+                IRenmelorRequestResult result = restClient.ExecutePostAsync(request).GetAwaiter().GetResult();
                 if (result.StatusCode != HttpStatusCode.OK)
                 {
                     logger.LogError("<RenmelorWrapperUtil> Collector refused the reports: " + (int)result.StatusCode + " " + result.Body);

@@ -36,11 +36,6 @@ namespace Renmelor.Agent.Lambda.Instrumentation.AWS.DynamoDB
         private static readonly Regex SET_CLAUSE = new Regex(@"(?<![#:.\w])SET\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         /// <summary>
-        /// Region-like host label, e.g. "us-east-1" in "dynamodb.us-east-1.amazonaws.com".
-        /// </summary>
-        private static readonly Regex REGION_LABEL = new Regex(@"^[a-z]{2}(-[a-z]+)+-\d+$", RegexOptions.CultureInvariant);
-
-        /// <summary>
         /// When on, written items carry the span id (attribute RenmelorSpanContextKeys.SPAN_ID_KEY)
         /// and the links are "SAVE:"/"DELETE:" + span id; off by default, and then the links are
         /// hashes of the written attributes. Read once per processor instance.
@@ -386,48 +381,6 @@ namespace Renmelor.Agent.Lambda.Instrumentation.AWS.DynamoDB
             AddLink(links, region + ":" + tableName + ":" + timeInSeconds + ":" + operationType + ":" + hash);
             AddLink(links, region + ":" + tableName + ":" + (timeInSeconds - 1) + ":" + operationType + ":" + hash);
             AddLink(links, region + ":" + tableName + ":" + (timeInSeconds + 1) + ":" + operationType + ":" + hash);
-        }
-
-        private static void AddLink(List<string> links, string link)
-        {
-            if (!links.Contains(link))
-            {
-                links.Add(link);
-            }
-        }
-
-        /// <summary>
-        /// The region label of an AWS endpoint host ("dynamodb.us-east-1.amazonaws.com" gives
-        /// "us-east-1"); for any other endpoint (a local one such as 127.0.0.1) the region the
-        /// request was signed for, then AWS_REGION / AWS_DEFAULT_REGION.
-        /// </summary>
-        private static string GetRegion(IRequest request)
-        {
-            string host = request.Endpoint?.Host;
-            if (!String.IsNullOrEmpty(host))
-            {
-                foreach (string label in host.Split('.'))
-                {
-                    if (REGION_LABEL.IsMatch(label))
-                    {
-                        return label;
-                    }
-                }
-            }
-            if (!String.IsNullOrEmpty(request.DeterminedSigningRegion))
-            {
-                return request.DeterminedSigningRegion;
-            }
-            if (!String.IsNullOrEmpty(request.AuthenticationRegion))
-            {
-                return request.AuthenticationRegion;
-            }
-            if (request.AlternateEndpoint != null)
-            {
-                return request.AlternateEndpoint.SystemName;
-            }
-            string region = Environment.GetEnvironmentVariable("AWS_REGION");
-            return String.IsNullOrEmpty(region) ? Environment.GetEnvironmentVariable("AWS_DEFAULT_REGION") : region;
         }
 
         public override void ProcessError(Exception exception, StandardRenmelorSpan span)

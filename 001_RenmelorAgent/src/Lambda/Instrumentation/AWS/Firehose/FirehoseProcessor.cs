@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text.RegularExpressions;
 using Amazon.KinesisFirehose.Model;
 using Amazon.Runtime;
 using Amazon.Runtime.Internal;
@@ -23,10 +22,6 @@ namespace Renmelor.Agent.Lambda.Instrumentation.AWS.Firehose
     /// </summary>
     internal class FirehoseProcessor : IAWSSDKProcessor
     {
-        /// <summary>
-        /// Region-like host label, e.g. "us-east-1" in "firehose.us-east-1.amazonaws.com".
-        /// </summary>
-        private static readonly Regex REGION_LABEL = new Regex(@"^[a-z]{2}(-[a-z]+)+-\d+$", RegexOptions.CultureInvariant);
 
         public override string ClassName
         {
@@ -116,47 +111,6 @@ namespace Renmelor.Agent.Lambda.Instrumentation.AWS.Firehose
             {
                 span.SetTag(CommonTags.TRACE_LINKS, links);
             }
-        }
-
-        private static void AddLink(List<string> links, string link)
-        {
-            if (!links.Contains(link))
-            {
-                links.Add(link);
-            }
-        }
-
-        /// <summary>
-        /// The region label of an AWS endpoint host; for any other endpoint (a local one such as
-        /// 127.0.0.1) the region the request was signed for, then AWS_REGION / AWS_DEFAULT_REGION.
-        /// </summary>
-        private static string GetRegion(IRequest request)
-        {
-            string host = request.Endpoint?.Host;
-            if (!String.IsNullOrEmpty(host))
-            {
-                foreach (string label in host.Split('.'))
-                {
-                    if (REGION_LABEL.IsMatch(label))
-                    {
-                        return label;
-                    }
-                }
-            }
-            if (!String.IsNullOrEmpty(request.DeterminedSigningRegion))
-            {
-                return request.DeterminedSigningRegion;
-            }
-            if (!String.IsNullOrEmpty(request.AuthenticationRegion))
-            {
-                return request.AuthenticationRegion;
-            }
-            if (request.AlternateEndpoint != null)
-            {
-                return request.AlternateEndpoint.SystemName;
-            }
-            string region = Environment.GetEnvironmentVariable("AWS_REGION");
-            return String.IsNullOrEmpty(region) ? Environment.GetEnvironmentVariable("AWS_DEFAULT_REGION") : region;
         }
 
         public override void ProcessError(Exception exception, StandardRenmelorSpan span)
