@@ -7,7 +7,6 @@ namespace Amazon.Kinesis.Model
 {
     public class GetRecordsRequest : AmazonWebServiceRequest
     {
-        public string ShardIterator { get; set; }
     }
 
     public class PutRecordRequest : AmazonWebServiceRequest

@@ -13,34 +13,7 @@ namespace Amazon.Lambda.APIGatewayEvents
 
         public string Path { get; set; }
 
-        public string HttpMethod { get; set; }
-
         public IDictionary<string, string> Headers { get; set; }
-
-        public IDictionary<string, string> QueryStringParameters { get; set; }
-
-        public IDictionary<string, string> PathParameters { get; set; }
-
-        public string Body { get; set; }
-
-        public bool IsBase64Encoded { get; set; }
-
-        public ProxyRequestContext RequestContext { get; set; }
-
-        public class ProxyRequestContext
-        {
-            public string RequestId { get; set; }
-
-            public string Stage { get; set; }
-
-            public string ResourcePath { get; set; }
-
-            public string HttpMethod { get; set; }
-
-            public string ApiId { get; set; }
-
-            public string AccountId { get; set; }
-        }
     }
 
     /// <summary>
@@ -66,10 +39,6 @@ namespace Amazon.Lambda.APIGatewayEvents
     /// </summary>
     public class APIGatewayCustomAuthorizerRequest
     {
-        public string Type { get; set; }
-
-        public string AuthorizationToken { get; set; }
-
         /// <summary>
         /// arn:aws:execute-api:region:account:apiId/stage/method/resourcePath
         /// </summary>

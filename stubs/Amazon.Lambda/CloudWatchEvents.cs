@@ -19,8 +19,6 @@ namespace Amazon.Lambda.CloudWatchEvents
 
         public string Source { get; set; }
 
-        public string Account { get; set; }
-
         public DateTime Time { get; set; }
 
         public string Region { get; set; }

@@ -37,8 +37,6 @@ namespace Amazon.Lambda.KinesisEvents
             public string SequenceNumber { get; set; }
 
             public MemoryStream Data { get; set; }
-
-            public DateTime ApproximateArrivalTimestamp { get; set; }
         }
     }
 }

@@ -9,8 +9,6 @@ namespace Amazon.Lambda.KinesisFirehoseEvents
     /// </summary>
     public class KinesisFirehoseEvent
     {
-        public string InvocationId { get; set; }
-
         public string DeliveryStreamArn { get; set; }
 
         public string Region { get; set; }

@@ -11,8 +11,6 @@ namespace Amazon.Lambda.SQSEvents
         {
             public string MessageId { get; set; }
 
-            public string ReceiptHandle { get; set; }
-
             public string Body { get; set; }
 
             /// <summary>

@@ -45,6 +45,7 @@ namespace Renmelor.Agent.Tests
             Assert.True(invocation.GetProperty("erroneous").GetBoolean());
             Assert.Equal("System.InvalidOperationException", Text(invocation, "errorType"));
             Assert.Equal("boom", Text(invocation, "errorMessage"));
+            Assert.InRange(invocation.GetProperty("finishTimestamp").GetInt64(), invocation.GetProperty("startTimestamp").GetInt64(), long.MaxValue);
             Assert.Equal("boom", Text(Root(result.Items).GetProperty("tags"), "error.message"));
         }
 

@@ -72,6 +72,7 @@ namespace Renmelor.Agent.Plugins
             if (invocationData != null)
             {
                 invocationData.SetError(exception);
+                invocationData.SetFinishTimestamp(LambdaUtils.GetCurrentTimeinMillis());
                 invocationData.SetTags(InvocationSupport.GetAgentTags());
                 invocationData.SetUserTags(InvocationSupport.GetUserTags());
                 invocationData.SetIncomingTraceLinks(InvocationSupport.getIncomingTraceLinks());

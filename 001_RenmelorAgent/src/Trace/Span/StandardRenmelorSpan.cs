@@ -65,21 +65,6 @@ namespace Renmelor.Agent.Trace.Span
 
         private int finished;
 
-        /// <summary>
-        /// A started span on its own: new trace, transaction and span ids, start time now, no
-        /// listeners and not recorded. The tracer's span builder is the usual way to get a span.
-        /// </summary>
-        public StandardRenmelorSpan() : base(MonitoringSupport.GetApplicationInfo())
-        {
-            this.type = "Span";
-            this.tags = new Dictionary<string, object>();
-            this.traceId = Guid.NewGuid().ToString();
-            this.transactionId = Guid.NewGuid().ToString();
-            this.spanId = Guid.NewGuid().ToString();
-            this.startTimestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            SetId(this.spanId);
-        }
-
         internal StandardRenmelorSpan(
             IList<IRenmelorSpanListener> listeners,
             string operationName,
