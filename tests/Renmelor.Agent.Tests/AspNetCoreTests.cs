@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -41,7 +40,7 @@ namespace Renmelor.Agent.Tests
             var tfm = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
             string dll = Path.GetFullPath(Path.Combine(tfm.FullName, "..", "..", "..", "..", "..", "examples", "AspNetCore",
                 "bin", tfm.Parent.Name, tfm.Name, "Renmelor.Agent.Examples.AspNetCore.dll"));
-            Url = "http://127.0.0.1:" + FreePort();
+            Url = "http://127.0.0.1:" + AgentFixture.FreePort();
             var start = new ProcessStartInfo("dotnet", "\"" + dll + "\" --urls " + Url)
             {
                 UseShellExecute = false,
@@ -88,15 +87,6 @@ namespace Renmelor.Agent.Tests
             process?.Kill(true);
             process?.WaitForExit(5000);
             process?.Dispose();
-        }
-
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 
@@ -171,7 +161,7 @@ namespace Renmelor.Agent.Tests
         {
             // The called server answers only when both calls have arrived, so both requests are in
             // flight at once.
-            int port = AspNetCoreApp.FreePort();
+            int port = AgentFixture.FreePort();
             using (var listener = new HttpListener())
             {
                 listener.Prefixes.Add("http://127.0.0.1:" + port + "/");

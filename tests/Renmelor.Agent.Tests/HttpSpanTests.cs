@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Renmelor.Agent.Lambda.Config;
@@ -26,7 +25,7 @@ namespace Renmelor.Agent.Tests
         private readonly ConcurrentQueue<Dictionary<string, string>> received = new ConcurrentQueue<Dictionary<string, string>>();
         private readonly TraceConfig config = RenmelorConfigProvider.GetRenmelorConfig().TraceConfig;
         private readonly TraceConfig saved = new TraceConfig();
-        private readonly int port = FreePort();
+        private readonly int port = AgentFixture.FreePort();
 
         public HttpSpanTests(AgentFixture fixture)
         {
@@ -81,7 +80,7 @@ namespace Renmelor.Agent.Tests
         [Fact]
         public void RefusedConnectionFinishesTheSpanWithTheError()
         {
-            InvocationResult result = Invoke(FreePort(), "/refused");
+            InvocationResult result = Invoke(AgentFixture.FreePort(), "/refused");
 
             Assert.IsType<HttpRequestException>(result.Exception);
             JsonElement span = Assert.Single(HttpSpans(result));
@@ -134,14 +133,6 @@ namespace Renmelor.Agent.Tests
             }
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int free = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return free;
-        }
 
         private static string Tag(JsonElement span, string name)
         {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Renmelor.Agent.Core;
@@ -39,7 +38,7 @@ namespace Renmelor.Agent.Tests
                 {
                     config.ReportRestBaseUrl = collector.Url;
                     InvocationResult first = LambdaInvoker.Invoke(fixture, "Echo", "{\"n\":1}");
-                    config.ReportRestBaseUrl = "http://127.0.0.1:" + FreePort() + "/";
+                    config.ReportRestBaseUrl = "http://127.0.0.1:" + AgentFixture.FreePort() + "/";
                     InvocationResult down = LambdaInvoker.Invoke(fixture, "Echo", "{\"n\":2}");
                     config.ReportRestBaseUrl = collector.Url;
                     InvocationResult third = LambdaInvoker.Invoke(fixture, "Echo", "{\"n\":3}");
@@ -78,14 +77,6 @@ namespace Renmelor.Agent.Tests
             }
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
 
         // Keeps each POST it receives (Authorization header, JSON body) and answers 200.
         private sealed class PostRecorder : IDisposable
@@ -94,7 +85,7 @@ namespace Renmelor.Agent.Tests
 
             public readonly List<KeyValuePair<string, JsonElement>> Posts = new List<KeyValuePair<string, JsonElement>>();
 
-            public string Url { get; } = "http://127.0.0.1:" + FreePort() + "/";
+            public string Url { get; } = "http://127.0.0.1:" + AgentFixture.FreePort() + "/";
 
             public PostRecorder()
             {

@@ -143,7 +143,7 @@ namespace Renmelor.Agent.Tests.Support
             }
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
