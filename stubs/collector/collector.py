@@ -9,12 +9,10 @@
 #                   "Authorization: ApiKey <key>". Each item is stored as
 #                   {"apiKey": key, "path": path, "item": item}. Answers 200 {"received": n},
 #                   or 400 for a body that is not JSON (or not objects).
-# GET /items        the JSON array of all stored lines.
-# DELETE /items     empties the store (and the file).
+# GET /items        the JSON array of all lines stored since it started.
 # Python 3 standard library only; it binds 127.0.0.1 only.
 
 import argparse
-import gzip
 import json
 import os
 import sys
@@ -23,21 +21,11 @@ from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 
 class Store:
-    """The stored lines, in memory and in the file (loaded from it at start)."""
+    """The stored lines, in memory and appended to the file."""
 
     def __init__(self, path):
-        self.path = path
         self.lock = threading.Lock()
         self.lines = []
-        if os.path.exists(path):
-            with open(path, "r", encoding="utf-8") as f:
-                for text in f:
-                    text = text.strip()
-                    if text:
-                        try:
-                            self.lines.append(json.loads(text))
-                        except ValueError:
-                            pass
         self.file = open(path, "a", encoding="utf-8")
 
     def add(self, entries):
@@ -51,13 +39,6 @@ class Store:
     def all(self):
         with self.lock:
             return list(self.lines)
-
-    def clear(self):
-        with self.lock:
-            self.lines = []
-            self.file.seek(0)
-            self.file.truncate()
-            self.file.flush()
 
 
 def api_key_of(header):
@@ -82,17 +63,11 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(data)
 
-    def read_body(self):
-        length = int(self.headers.get("Content-Length") or 0)
-        raw = self.rfile.read(length) if length > 0 else b""
-        if "gzip" in (self.headers.get("Content-Encoding") or "").lower():
-            raw = gzip.decompress(raw)
-        return raw
-
     def do_POST(self):
+        length = int(self.headers.get("Content-Length") or 0)
         try:
-            body = json.loads(self.read_body().decode("utf-8"))
-        except (ValueError, UnicodeDecodeError, OSError, EOFError):
+            body = json.loads(self.rfile.read(length).decode("utf-8"))
+        except (ValueError, UnicodeDecodeError):
             self.send_json(400, {"error": "body is not JSON"})
             return
         items = body if isinstance(body, list) else [body]
@@ -108,14 +83,6 @@ class Handler(BaseHTTPRequestHandler):
     def do_GET(self):
         if self.path.split("?")[0].rstrip("/") == "/items":
             self.send_json(200, self.store.all())
-        else:
-            self.send_json(404, {"error": "not found"})
-
-    def do_DELETE(self):
-        self.read_body()
-        if self.path.split("?")[0].rstrip("/") == "/items":
-            self.store.clear()
-            self.send_json(200, {"deleted": True})
         else:
             self.send_json(404, {"error": "not found"})
 
