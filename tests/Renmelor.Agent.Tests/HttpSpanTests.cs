@@ -6,7 +6,9 @@ using System.Net;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
+using OpenTracing;
 using Renmelor.Agent.Lambda.Config;
+using Renmelor.Agent.Lambda.Instrumentation.HTTP;
 using Renmelor.Agent.Lambda.Trace;
 using Renmelor.Agent.Tests.Support;
 using Xunit;
@@ -86,6 +88,18 @@ namespace Renmelor.Agent.Tests
             JsonElement span = Assert.Single(HttpSpans(result));
             Assert.Equal("System.Net.Http.HttpRequestException", Tag(span, "error.kind"));
             Assert.True(span.GetProperty("finishTimestamp").GetInt64() > 0);
+        }
+
+        // The request's span stays open for its response, but what follows in the same flow is again the root's.
+        [Fact]
+        public void RequestSpanIsNotLeftActive()
+        {
+            using (IScope root = TraceSupport.Tracer.BuildSpan("root").StartActive(true))
+            {
+                new HttpOutProcessor(TraceSupport.Tracer).ProcessRequest(new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:" + port + "/"));
+
+                Assert.Same(root.Span, TraceSupport.Tracer.ActiveSpan);
+            }
         }
 
         public void Dispose()

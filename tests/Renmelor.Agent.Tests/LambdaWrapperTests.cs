@@ -50,14 +50,18 @@ namespace Renmelor.Agent.Tests
         }
 
         // Function time 1.6 s, margin 1 s: the timeout fires 600 ms in, once, while a 1.5 s sleep runs.
+        // With no margin it would fire only at the deadline.
         [Theory]
-        [InlineData(1500, true)]
-        [InlineData(50, false)]
-        public void HandlerOutlivingTheTimeLessTheMarginIsReportedTimedOutWhileItRuns(int sleepMs, bool timedOut)
+        [InlineData(1500, true, true)]
+        [InlineData(50, false, true)]
+        [InlineData(50, false, false)]
+        public void HandlerOutlivingTheTimeLessTheMarginIsReportedTimedOutWhileItRuns(int sleepMs, bool timedOut, bool marginSet)
         {
             string functionTimeout = Environment.GetEnvironmentVariable("AWS_LAMBDA_FUNCTION_TIMEOUT");
             Environment.SetEnvironmentVariable("AWS_LAMBDA_FUNCTION_TIMEOUT", "1.6");
             RenmelorConfig config = RenmelorConfigProvider.GetRenmelorConfig();
+            int? margin = config.TimeoutMargin;
+            config.TimeoutMargin = marginSet ? margin : null;
             string previousKey = config.ApiKey;
             bool reportedWhileRunning = false;
             Task<InvocationResult> run = Task.Run(() => LambdaInvoker.Invoke(fixture, "Slow", "{\"ms\":" + sleepMs + "}"));
@@ -68,6 +72,7 @@ namespace Renmelor.Agent.Tests
             }
             InvocationResult result = run.GetAwaiter().GetResult();
             Environment.SetEnvironmentVariable("AWS_LAMBDA_FUNCTION_TIMEOUT", functionTimeout);
+            config.TimeoutMargin = margin;
             Thread.Sleep(700); // a late timeout report would be seen now
 
             Assert.Equal("late", result.Response);

@@ -5,6 +5,8 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Renmelor.Agent.Metric;
+using Renmelor.Agent.Metric.Model;
 using Renmelor.Agent.Tests.Support;
 using Xunit;
 
@@ -87,6 +89,23 @@ namespace Renmelor.Agent.Tests
             Assert.Null(result.Exception);
             double load = Metrics(result)["CPUMetric"].GetProperty("metrics").GetProperty("app.cpuLoad").GetDouble();
             Assert.InRange(load, 0, 0.25);
+        }
+
+        // Providers registered again while the earlier ones are marked (a second wrapper) take a baseline of their own.
+        [Fact]
+        public void ProvidersRegisteredAgainTakeTheirOwnMark()
+        {
+            MetricSupport.RegisterProviders();
+            MetricSupport.Mark();
+            MetricSupport.RegisterProviders();
+            MetricSupport.Mark();
+            DateTime end = DateTime.UtcNow.AddMilliseconds(200);
+            while (DateTime.UtcNow < end) { }
+            CPUMetric cpu = MetricSupport.CollectProvidedMetrics().OfType<CPUMetric>().Single();
+            MetricSupport.Unmark();
+
+            Assert.Equal(Environment.ProcessorCount, cpu.GetAvailableProcessors());
+            Assert.True(cpu.getProcessCpuLoad() > 0);
         }
 
         private static Dictionary<string, JsonElement> Metrics(InvocationResult result)

@@ -68,6 +68,12 @@ namespace Renmelor.Agent.Tests
             // Equal compares the trace, transaction and span ids.
             Assert.Equal<ISpanContext>(span.Context, extracted);
             Assert.Equal(new Dictionary<string, string> { { "user", "alice" } }, extracted.BaggageItems);
+            Assert.Null(extracted.GetBaggageItem("absent"));
+
+            // Carriers without id headers give contexts with null ids, equal to each other only.
+            ISpanContext noIds = TraceSupport.Tracer.Extract(BuiltinFormats.TextMap, new TextMapExtractAdapter(new Dictionary<string, string>()));
+            Assert.Equal(noIds, TraceSupport.Tracer.Extract(BuiltinFormats.TextMap, new TextMapExtractAdapter(new Dictionary<string, string>())));
+            Assert.NotEqual<ISpanContext>(noIds, extracted);
         }
 
         // The spans of an invocation share the root's ids, name their parent and count from the root;

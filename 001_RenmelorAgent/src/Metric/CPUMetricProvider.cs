@@ -15,12 +15,12 @@ namespace Renmelor.Agent.Metric
     internal class CPUMetricProvider<IMetric> : IMarkableMetricProvider<CPUMetric>
     {
         /// <summary>
-        /// Process-wide flag shared by all instances, unlike the per-instance snapshots.
+        /// Per instance, like the snapshots and the marked flag.
         /// </summary>
         private volatile bool markingEnabled = true;
         private volatile CpuTimeInfo markedProcessCpuTimeInfo = null;
         private volatile CpuTimeInfo markedSystemCpuTimeInfo = null;
-        private static int marked = 0;
+        private int marked = 0;
         private static readonly ILogger logger = Logger.GetLogger(typeof(CPUMetricProvider<IMetric>));
 
         private class CpuTimeInfo
@@ -101,7 +101,7 @@ namespace Renmelor.Agent.Metric
         private CpuTimeInfo GetCurrentCPUTimeInfo()
         {
 
-            Process process = Process.GetCurrentProcess();
+            using Process process = Process.GetCurrentProcess();
             process.Refresh();
 
             CpuTimeInfo cpuTimeInfo = new CpuTimeInfo();
@@ -125,7 +125,7 @@ namespace Renmelor.Agent.Metric
                 double totalPrcTime = Process.GetProcesses()
                              .Where(aProc => aProc != null)
                              .ToList()
-                             .Sum(aProc => aProc.TotalProcessorTime.TotalMilliseconds);
+                             .Sum(aProc => { using (aProc) { return aProc.TotalProcessorTime.TotalMilliseconds; } });
 
                 cpuTimeInfo.StartTime = DateTime.Now;
                 cpuTimeInfo.StartProcessCpuTime = totalPrcTime;

@@ -17,7 +17,7 @@ namespace Renmelor.Agent.Metric
         {
             MemoryMetric memoryMetric = new MemoryMetric(MonitoringSupport.GetApplicationInfo());
 
-            Process currProcess = Process.GetCurrentProcess();
+            using Process currProcess = Process.GetCurrentProcess();
             currProcess.Refresh();
 
             long memUsedByProcess = currProcess.WorkingSet64;

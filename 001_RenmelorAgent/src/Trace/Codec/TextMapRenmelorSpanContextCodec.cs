@@ -74,9 +74,9 @@ namespace Renmelor.Agent.Trace.Codec
                     {
                         baggageItems = new Dictionary<string, string>();
                     }
-                    // Replace is case-sensitive, so a prefix in other casing stays in the key. Add
-                    // throws on a repeated baggage key.
-                    baggageItems.Add(entry.Key.Replace(_baggagePrefix, ""), entry.Value);
+                    // The prefix is cut off in whatever casing it came. Add throws on a repeated
+                    // baggage key.
+                    baggageItems.Add(entry.Key.Substring(_baggagePrefix.Length), entry.Value);
                 }
             }
 

@@ -40,8 +40,9 @@ namespace Renmelor.Agent.Trace.Model
 
         public string GetBaggageItem(string key)
         {
-            // The indexer throws KeyNotFoundException for an absent key; it does not return null.
-            return this.BaggageItems[key];
+            // An absent key gives null.
+            string value;
+            return this.BaggageItems.TryGetValue(key, out value) ? value : null;
         }
 
         public IEnumerable<KeyValuePair<string, string>> GetBaggageItems()
@@ -65,8 +66,8 @@ namespace Renmelor.Agent.Trace.Model
 
             StandardRenmelorSpanContext otherSpanContext = (StandardRenmelorSpanContext)obj;
 
-            // Throws if this instance has a null id, since Equals is called on it directly.
-            return this.TraceId.Equals(otherSpanContext.TraceId) && this.SpanId.Equals(otherSpanContext.SpanId) && this.TransactionId.Equals(otherSpanContext.TransactionId);
+            // Null ids compare equal to null ids only.
+            return string.Equals(this.TraceId, otherSpanContext.TraceId) && string.Equals(this.SpanId, otherSpanContext.SpanId) && string.Equals(this.TransactionId, otherSpanContext.TransactionId);
 
         }
 

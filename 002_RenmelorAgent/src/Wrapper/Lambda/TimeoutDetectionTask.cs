@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
@@ -40,14 +41,11 @@ namespace Renmelor.Agent.Wrapper.Lambda
             Task.Run(async () =>
             {
                 var capturedToken = token;
-                if (config.TimeoutMargin.HasValue)
-                {
-                    // Waits until the margin before the deadline; for example, 3000 ms remaining
-                    // with a 500 ms margin fires after 2500 ms. With no margin set, the task fires
-                    // without waiting.
-                    int delay = (int)lambdaContext.RemainingTime.TotalMilliseconds - config.TimeoutMargin.Value;
-                    await Task.Delay(delay, capturedToken);
-                }
+                // Waits until the margin before the deadline; for example, 3000 ms remaining
+                // with a 500 ms margin fires after 2500 ms. With no margin set, it waits for the
+                // deadline; with less time left than the margin, it fires without waiting.
+                int delay = (int)lambdaContext.RemainingTime.TotalMilliseconds - config.TimeoutMargin.GetValueOrDefault();
+                await Task.Delay(Math.Max(delay, 0), capturedToken);
 
                 if (!capturedToken.IsCancellationRequested)
                 {

@@ -131,7 +131,7 @@ namespace Renmelor.Agent.Lambda.Instrumentation.AWS
                 }
                 // Rethrows the SDK error to the caller after tagging; the span and processor
                 // failures that occur here are ignored.
-                throw ex;
+                throw;
             }
         }
 
@@ -197,7 +197,7 @@ namespace Renmelor.Agent.Lambda.Instrumentation.AWS
                 {
 
                 }
-                throw ex;
+                throw;
             }
 
             return execTask;

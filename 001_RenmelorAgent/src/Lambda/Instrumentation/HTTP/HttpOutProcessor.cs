@@ -122,6 +122,8 @@ namespace Renmelor.Agent.Lambda.Instrumentation.HTTP
             {
                 LambdaLogger.Log(e.Message + " " + e.StackTrace);
             }
+            // The span stays open until ProcessResponse or ProcessError, but not active.
+            scope.Dispose();
 
             try
             {
