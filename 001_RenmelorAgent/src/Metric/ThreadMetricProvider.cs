@@ -9,7 +9,7 @@ namespace Renmelor.Agent.Metric
         public ThreadMetric GetMetric()
         {
             ThreadMetric threadMetric = new ThreadMetric(MonitoringSupport.GetApplicationInfo());
-            Process currProcess = Process.GetCurrentProcess();
+            using Process currProcess = Process.GetCurrentProcess();
             currProcess.Refresh();
 
             int threadCount = currProcess.Threads.Count;
