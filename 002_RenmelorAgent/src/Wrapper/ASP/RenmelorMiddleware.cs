@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Http;
 using Renmelor.Agent.Context;
 using Renmelor.Agent.Core.Logging;
 using Renmelor.Agent.Lambda.Config;
-using Renmelor.Agent.Lambda.Core;
 using Renmelor.Agent.Lambda.Trace;
 using Renmelor.Agent.Log;
 using Renmelor.Agent.Plugins;
@@ -74,16 +73,8 @@ namespace Renmelor.Agent.Wrapper.ASP
             }
 
             // Set here, in the request's own flow, so the code the request runs sees them.
-            TraceSupport.Clear();
-            TraceSupport.ResetSpanCounter();
-            InvocationSupport.Clear();
-            ExecutionContext executionContext = new ExecutionContext
-            {
-                OriginalContext = httpContext,
-                OriginalRequest = httpContext.Request,
-                OriginalResponse = httpContext.Response
-            };
-            ExecutionContextManager.SetExecutionContext(executionContext);
+            ExecutionContext executionContext = RenmelorWrapperUtil.CreateExecutionContext(httpContext.Request, httpContext);
+            executionContext.OriginalResponse = httpContext.Response;
 
             try
             {

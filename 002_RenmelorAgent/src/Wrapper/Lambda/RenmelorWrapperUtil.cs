@@ -37,10 +37,16 @@ namespace Renmelor.Agent.Wrapper.Lambda
         private static RenmelorRestClient restClient;
         private static string restClientKey;
 
-        /// <summary>
-        /// Starts a new invocation: its own spans, reports, tags and span counter, and its context.
-        /// </summary>
         public static ExecutionContext CreateExecutionContext(object request, ILambdaContext lambdaContext)
+        {
+            return CreateExecutionContext(request, new LambdaContext(lambdaContext));
+        }
+
+        /// <summary>
+        /// Starts a new invocation or request: its own spans, reports, tags and span counter, and
+        /// its context, set in the caller's flow.
+        /// </summary>
+        public static ExecutionContext CreateExecutionContext(object request, object originalContext)
         {
             TraceSupport.Clear();
             TraceSupport.ResetSpanCounter();
@@ -48,7 +54,7 @@ namespace Renmelor.Agent.Wrapper.Lambda
             ExecutionContext executionContext = new ExecutionContext
             {
                 OriginalRequest = request,
-                OriginalContext = new LambdaContext(lambdaContext)
+                OriginalContext = originalContext
             };
             ExecutionContextManager.SetExecutionContext(executionContext);
             return executionContext;
@@ -133,6 +139,16 @@ namespace Renmelor.Agent.Wrapper.Lambda
         /// </summary>
         public static void OnAfterInvocation(List<IRenmelorPlugin<object, object>> plugins, object response)
         {
+            RunInReverse(plugins, (plugin, context) => plugin.OnAfterInvocation(context, response), "after the invocation");
+        }
+
+        public static void OnException(List<IRenmelorPlugin<object, object>> plugins, Exception exception)
+        {
+            RunInReverse(plugins, (plugin, context) => plugin.OnException(context, exception), "on the exception");
+        }
+
+        private static void RunInReverse(List<IRenmelorPlugin<object, object>> plugins, Action<IRenmelorPlugin<object, object>, ExecutionContext> hook, string when)
+        {
             // A timed-out invocation was reported by the timeout task: it is not reported twice.
             if (InvocationSupport.Timeout)
             {
@@ -143,31 +159,11 @@ namespace Renmelor.Agent.Wrapper.Lambda
             {
                 try
                 {
-                    plugins[i].OnAfterInvocation(executionContext, response);
+                    hook(plugins[i], executionContext);
                 }
                 catch (Exception e)
                 {
-                    logger.LogError(e, "<RenmelorWrapperUtil> Error in a plugin after the invocation");
-                }
-            }
-        }
-
-        public static void OnException(List<IRenmelorPlugin<object, object>> plugins, Exception exception)
-        {
-            if (InvocationSupport.Timeout)
-            {
-                return;
-            }
-            ExecutionContext executionContext = ExecutionContextManager.GetExecutionContext();
-            for (int i = plugins.Count - 1; i >= 0; i--)
-            {
-                try
-                {
-                    plugins[i].OnException(executionContext, exception);
-                }
-                catch (Exception e)
-                {
-                    logger.LogError(e, "<RenmelorWrapperUtil> Error in a plugin on the exception");
+                    logger.LogError(e, "<RenmelorWrapperUtil> Error in a plugin " + when);
                 }
             }
         }
