@@ -18,10 +18,10 @@ namespace Renmelor.Agent.Metric
         {
             // Clears first so repeated registration never duplicates providers.
             metricProviders.Clear();
-            metricProviders.Add((IMetricProvider<IMetric>)new ThreadMetricProvider<IMetric>());
-            metricProviders.Add((IMetricProvider<IMetric>)new IOMetricProvider<IMetric>());
-            metricProviders.Add((IMetricProvider<IMetric>)new MemoryMetricProvider<IMetric>());
-            metricProviders.Add((IMetricProvider<IMetric>)new CPUMetricProvider<IMetric>());
+            metricProviders.Add(new ThreadMetricProvider<IMetric>());
+            metricProviders.Add(new IOMetricProvider<IMetric>());
+            metricProviders.Add(new MemoryMetricProvider<IMetric>());
+            metricProviders.Add(new CPUMetricProvider<IMetric>());
         }
 
         public static void UpdateProviders()

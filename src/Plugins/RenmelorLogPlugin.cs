@@ -126,8 +126,8 @@ namespace Renmelor.Agent.Plugins
 
             // Captured only when INFO is at or above the configured level; for example, a level of
             // ERROR drops stdout.
-            bool shouldTrace = (int)LogLevel.INFO >= (int)renmelorConfig.LogConfig.LogLevel;
-            if (shouldTrace)
+            bool infoEnabled = LogLevel.INFO >= renmelorConfig.LogConfig.LogLevel;
+            if (infoEnabled)
             {
                 var context = ExecutionContextManager.GetExecutionContext();
                 context.Logs.Add(LogSupport.BuildRenmelorLog(str, "INFO", (int)LogLevel.INFO, "STDOUT"));
@@ -158,8 +158,8 @@ namespace Renmelor.Agent.Plugins
             }
 
             // Stderr is captured at ERROR level, so it passes any threshold up to ERROR.
-            bool shouldTrace = (int)LogLevel.ERROR >= (int)renmelorConfig.LogConfig.LogLevel;
-            if (!shouldTrace)
+            bool errorEnabled = LogLevel.ERROR >= renmelorConfig.LogConfig.LogLevel;
+            if (!errorEnabled)
             {
                 return;
             }

@@ -117,7 +117,7 @@ namespace Renmelor.Agent.Lambda.Log
             RenmelorConfig config = RenmelorConfigProvider.GetRenmelorConfig();
             if (config == null) return;
             // A level is enabled when its numeric value is at or above the configured level.
-            bool infoEnabled = (int)LogLevel.INFO >= (int)config.LogConfig.LogLevel;
+            bool infoEnabled = LogLevel.INFO >= config.LogConfig.LogLevel;
             if (infoEnabled)
             {
                 logs.Add(LogSupport.BuildRenmelorLog(value, LogLevel.INFO.ToString(), (int)LogLevel.INFO, "STDOUT"));
@@ -140,7 +140,7 @@ namespace Renmelor.Agent.Lambda.Log
 
             RenmelorConfig config = RenmelorConfigProvider.GetRenmelorConfig();
             if (config == null) return;
-            bool errorEnabled = (int)LogLevel.ERROR >= (int)config.LogConfig.LogLevel;
+            bool errorEnabled = LogLevel.ERROR >= config.LogConfig.LogLevel;
             if (!errorEnabled) return;
             logs.Add(LogSupport.BuildRenmelorLog(e.Value, LogLevel.ERROR.ToString(), (int)LogLevel.ERROR, "STDERR"));
             // Print console logs to Lambda Console for compatibility purposes

@@ -32,7 +32,7 @@ namespace Renmelor.Agent.Wrapper.Core
             {
                 foreach (IRenmelorSpan span in executionContext.Spans)
                 {
-                    logger.LogDebug("<Trace> Reporting span:", RenmelorSerializer.Serialize((StandardRenmelorSpan)span));
+                    logger.LogDebug("<Trace> Reporting span:", RenmelorSerializer.Serialize(span));
                     TraceSupport.Reporter.Report(span);
                 }
             }

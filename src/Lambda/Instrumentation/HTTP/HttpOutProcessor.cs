@@ -261,7 +261,7 @@ namespace Renmelor.Agent.Lambda.Instrumentation.HTTP
                         // Check if response is from API Gateway
                         if (message.Headers.Contains("x-amz-apigw-id") && span is StandardRenmelorSpan)
                         {
-                            ((StandardRenmelorSpan)(span as StandardRenmelorSpan)).SetClassName("AWS-APIGateway");
+                            ((StandardRenmelorSpan)span).SetClassName("AWS-APIGateway");
                         }
 
                         if (message.Headers.Contains("X-Amzn-Trace-Id"))
