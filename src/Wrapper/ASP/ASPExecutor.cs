@@ -54,8 +54,7 @@ namespace Renmelor.Agent.Wrapper.ASP
 
         public override void startInvocation(PluginContext pluginContext, ExecutionContext executionContext)
         {
-            StandardInvocation invocationData = ASPExecutorUtil.CreateInvocation(executionContext);
-            executionContext.InvocationData = invocationData;
+            executionContext.InvocationData = ASPExecutorUtil.CreateInvocation(executionContext);
         }
 
         public override void finishInvocation(PluginContext pluginContext, ExecutionContext executionContext)

@@ -99,8 +99,7 @@ namespace Renmelor.Agent.Wrapper.Lambda
             // The timeout flag is reset before each run because the detection task sets it and
             // state persists between invocations.
             InvocationSupport.SetTimeout(false);
-            TimeoutDetectionTask timeoutDetectionTask = new TimeoutDetectionTask(config, plugins);
-            CancellationTokenSource cancellationTokenSource = timeoutDetectionTask.RunTimeoutTask();
+            CancellationTokenSource cancellationTokenSource = new TimeoutDetectionTask(config, plugins).RunTimeoutTask();
             try
             {
                 object response = DoHandle(request, executionContext);

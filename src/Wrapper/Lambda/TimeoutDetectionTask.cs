@@ -40,14 +40,13 @@ namespace Renmelor.Agent.Wrapper.Lambda
             var token = cancellationTokenSource.Token;
             Task.Run(async () =>
             {
-                var capturedToken = token;
                 // Waits until the margin before the deadline; for example, 3000 ms remaining
                 // with a 500 ms margin fires after 2500 ms. With no margin set, it waits for the
                 // deadline; with less time left than the margin, it fires without waiting.
                 int delay = (int)lambdaContext.RemainingTime.TotalMilliseconds - config.TimeoutMargin.GetValueOrDefault();
-                await Task.Delay(Math.Max(delay, 0), capturedToken);
+                await Task.Delay(Math.Max(delay, 0), token);
 
-                if (!capturedToken.IsCancellationRequested)
+                if (!token.IsCancellationRequested)
                 {
                     Thread.CurrentThread.Priority = ThreadPriority.Highest;
                     InvocationSupport.SetTimeout(true);

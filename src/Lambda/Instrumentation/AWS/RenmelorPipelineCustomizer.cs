@@ -45,19 +45,13 @@ namespace Renmelor.Agent.Lambda.Instrumentation.AWS
         public RenmelorPipelineHandler()
         {
             _processors["DynamoDB"] = new DynamoDBProcessor();
-            var SNSProcessor = new SNSProcessor();
-            _processors["SNS"] = SNSProcessor;
+            _processors["SNS"] = new SNSProcessor();
             _processors["SQS"] = new SQSProcessor();
-            var S3Processor = new S3Processor();
-            _processors["S3"] = S3Processor;
-            var KinesisProcessor = new KinesisProcessor();
-            _processors["Kinesis"] = KinesisProcessor;
-            var FirehoseProcessor = new FirehoseProcessor();
-            _processors["Firehose"] = FirehoseProcessor;
-            var SesProcessor = new SESProcessor();
-            _processors["SES"] = SesProcessor;
-            var LambdaProcessor = new LambdaProcessor();
-            _processors["Lambda"] = LambdaProcessor;
+            _processors["S3"] = new S3Processor();
+            _processors["Kinesis"] = new KinesisProcessor();
+            _processors["Firehose"] = new FirehoseProcessor();
+            _processors["SES"] = new SESProcessor();
+            _processors["Lambda"] = new LambdaProcessor();
         }
 
         public override void InvokeSync(IExecutionContext executionContext)

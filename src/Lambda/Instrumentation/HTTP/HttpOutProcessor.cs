@@ -330,8 +330,7 @@ namespace Renmelor.Agent.Lambda.Instrumentation.HTTP
             if ((statusCode >= 400 && statusCode <= 499 && !RenmelorConfigProvider.GetRenmelorConfig().TraceConfig.HttpSetErrorFor4xxResponseCodeDisable)
                   || (statusCode >= 500 && statusCode <= 599 && !RenmelorConfigProvider.GetRenmelorConfig().TraceConfig.HttpSetErrorFor5xxResponseCodeDisable))
             {
-                HttpRequestException exception = new HttpRequestException(message.ReasonPhrase);
-                span.TagError(exception);
+                span.TagError(new HttpRequestException(message.ReasonPhrase));
             }
             span.SetTag(HttpTags.STATUS_CODE, (int)message.StatusCode);
         }

@@ -116,8 +116,7 @@ namespace Renmelor.Agent.Lambda.Instrumentation.HTTP
         {
             try
             {
-                var p = value.GetType().GetProperty(property).GetValue(value);
-                return (T)p;
+                return (T)value.GetType().GetProperty(property).GetValue(value);
             }
             catch
             {
@@ -129,8 +128,7 @@ namespace Renmelor.Agent.Lambda.Instrumentation.HTTP
         {
             try
             {
-                var p = value.GetType().GetProperty(property);
-                return p != null;
+                return value.GetType().GetProperty(property) != null;
             }
             catch
             {

@@ -125,14 +125,13 @@ namespace Renmelor.Agent.Lambda.Instrumentation.AWS.Kinesis {
             int first = endpoint.IndexOf(".");
             int second = endpoint.IndexOf(".", first + 1);
             if (first > 0 && second > 0) {
-                var s1 = endpoint.Substring(first + 1, second - first - 1);
+                var region = endpoint.Substring(first + 1, second - first - 1);
                 var streamName = span.GetTag<string>(KinesisTags.STREAM_NAME);
                 if (String.IsNullOrEmpty(streamName)) {
                     return null;
                 }
 
-                var s2 = streamName;
-                return s1 + ":" + s2 + ":" + shardId + ":" + sequenceNumber;
+                return region + ":" + streamName + ":" + shardId + ":" + sequenceNumber;
             }
 
             return null;
