@@ -12,7 +12,7 @@ namespace Renmelor.Agent.Metric
     /// CPU load measured as the CPU time used since Mark, divided by wall time times processor
     /// count.
     /// </summary>
-    internal class CPUMetricProvider<IMetric> : IMarkableMetricProvider<CPUMetric>
+    internal class CPUMetricProvider<TMetric> : IMarkableMetricProvider<CPUMetric>
     {
         /// <summary>
         /// Per instance, like the snapshots and the marked flag.
@@ -21,7 +21,7 @@ namespace Renmelor.Agent.Metric
         private volatile CpuTimeInfo markedProcessCpuTimeInfo = null;
         private volatile CpuTimeInfo markedSystemCpuTimeInfo = null;
         private int marked = 0;
-        private static readonly ILogger logger = Logger.GetLogger(typeof(CPUMetricProvider<IMetric>));
+        private static readonly ILogger logger = Logger.GetLogger(typeof(CPUMetricProvider<TMetric>));
 
         private class CpuTimeInfo
         {

@@ -8,7 +8,7 @@ namespace Renmelor.Agent.Metric
     /// <summary>
     /// Reports the process's disk read and write byte counters from /proc/self/io.
     /// </summary>
-    internal class IOMetricProvider<IMetric> : IMetricProvider<IOMetric>
+    internal class IOMetricProvider<TMetric> : IMetricProvider<IOMetric>
     {
         private static readonly ILogger logger = Logger.GetLogger(typeof(IOMetricProvider<IOMetric>));
 

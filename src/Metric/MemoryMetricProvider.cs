@@ -9,7 +9,7 @@ namespace Renmelor.Agent.Metric
     /// <summary>
     /// Reports process working set and system memory totals.
     /// </summary>
-    internal class MemoryMetricProvider<IMetric> : IMetricProvider<MemoryMetric>
+    internal class MemoryMetricProvider<TMetric> : IMetricProvider<MemoryMetric>
     {
         private static readonly ILogger logger = Logger.GetLogger(typeof(MemoryMetricProvider<MemoryMetric>));
 

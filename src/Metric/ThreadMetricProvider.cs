@@ -4,7 +4,7 @@ using Renmelor.Agent.Metric.Model;
 
 namespace Renmelor.Agent.Metric
 {
-    internal class ThreadMetricProvider<IMetric> : IMetricProvider<ThreadMetric>
+    internal class ThreadMetricProvider<TMetric> : IMetricProvider<ThreadMetric>
     {
         public ThreadMetric GetMetric()
         {

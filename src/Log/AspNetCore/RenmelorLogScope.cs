@@ -32,10 +32,10 @@ namespace Renmelor.Agent.Log.AspNetCore
         public static IDisposable Push(string name, object state)
         {
             // The new scope links to whatever was current, forming a chain walked through Parent.
-            var temp = Current;
+            var parent = Current;
             Current = new RenmelorLogScope(name, state)
             {
-                Parent = temp
+                Parent = parent
             };
             return new DisposableScope();
         }

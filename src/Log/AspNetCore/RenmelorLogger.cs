@@ -62,7 +62,7 @@ namespace Renmelor.Agent.Log.AspNetCore
                 return;
             }
 
-            var scopeInfo = AddScopeInformation();
+            var scopeInfo = GetScopeInformation();
 
             if (exception != null)
             {
@@ -141,17 +141,17 @@ namespace Renmelor.Agent.Log.AspNetCore
         /// Walks from the innermost scope to the root, inserting each at the front so the outermost
         /// comes first; returns an empty string when no scope is active.
         /// </summary>
-        private static string AddScopeInformation()
+        private static string GetScopeInformation()
         {
             var scope = RenmelorLogScope.Current;
-            var tmp = scope;
+            var current = scope;
             var stringBuilder = new StringBuilder();
-            while (tmp != null)
+            while (current != null)
             {
-                var name = string.Format("=> {0}", tmp);
-                stringBuilder.Insert(0, name);
-                tmp = tmp.Parent;
-                if (tmp != null)
+                var scopeText = string.Format("=> {0}", current);
+                stringBuilder.Insert(0, scopeText);
+                current = current.Parent;
+                if (current != null)
                     stringBuilder.Insert(0, " ");
             }
             if (scope != null)

@@ -370,8 +370,8 @@ namespace Renmelor.Agent.Wrapper.Lambda
             // links that could match unrelated writes.
             if (attributes != null && attributes.Count > 0)
             {
-                var traceLink = IOUtils.CalculateMD5Hash(DynamoDBUtils.AttributesToString(attributes));
-                if (traceLink != null)
+                var attributesMd5Hash = IOUtils.CalculateMD5Hash(DynamoDBUtils.AttributesToString(attributes));
+                if (attributesMd5Hash != null)
                 {
                     // The same truncation and one-second window as the Firehose links apply. A
                     // creation time of 12:00:00.700 becomes its whole second, and links are
@@ -384,9 +384,9 @@ namespace Renmelor.Agent.Wrapper.Lambda
 
                     // The order of fields is region:table:seconds:operation:hash. Both ends must
                     // join them in exactly this order and with ':' as the separator.
-                    traceLinks.Add(region + ":" + tableName + ":" + timestampInSeconds + ":" + operationType + ":" + traceLink);
-                    traceLinks.Add(region + ":" + tableName + ":" + timestampInSecondsMinus1 + ":" + operationType + ":" + traceLink);
-                    traceLinks.Add(region + ":" + tableName + ":" + timestampInSecondsPlus1 + ":" + operationType + ":" + traceLink);
+                    traceLinks.Add(region + ":" + tableName + ":" + timestampInSeconds + ":" + operationType + ":" + attributesMd5Hash);
+                    traceLinks.Add(region + ":" + tableName + ":" + timestampInSecondsMinus1 + ":" + operationType + ":" + attributesMd5Hash);
+                    traceLinks.Add(region + ":" + tableName + ":" + timestampInSecondsPlus1 + ":" + operationType + ":" + attributesMd5Hash);
                 }
 
             }

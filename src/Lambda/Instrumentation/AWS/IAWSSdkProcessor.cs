@@ -64,7 +64,7 @@ namespace Renmelor.Agent.Lambda.Instrumentation.AWS
             return operation;
         }
 
-        public abstract void ProcessRequest(IAmazonWebServiceRequest generatedRequest, StandardRenmelorSpan span);
+        public abstract void ProcessRequest(IAmazonWebServiceRequest request, StandardRenmelorSpan span);
 
         public abstract void ProcessResponse(IRequest generatedRequest, AmazonWebServiceResponse response, IWebResponseData httpResponse, StandardRenmelorSpan span);
 

@@ -154,13 +154,13 @@ namespace Renmelor.Agent.Lambda.Instrumentation.AWS
                 return await base.InvokeAsync<T>(executionContext);
             }
 
-            T execTask;
+            T result;
             try
             {
                 SetOperationTypeIfNull(span);
                 span.InitCompleted();
 
-                execTask = await base.InvokeAsync<T>(executionContext);
+                result = await base.InvokeAsync<T>(executionContext);
 
                 span.Finish();
                 try
@@ -194,7 +194,7 @@ namespace Renmelor.Agent.Lambda.Instrumentation.AWS
                 throw;
             }
 
-            return execTask;
+            return result;
         }
 
         /// <summary>

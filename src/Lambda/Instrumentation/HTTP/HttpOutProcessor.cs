@@ -266,21 +266,21 @@ namespace Renmelor.Agent.Lambda.Instrumentation.HTTP
 
                         if (message.Headers.Contains("X-Amzn-Trace-Id"))
                         {
-                            var axinHeaderValues = message.Headers.GetValues("X-Amzn-Trace-Id");
-                            if (axinHeaderValues != null && axinHeaderValues.Count() > 0)
+                            var amznTraceIdValues = message.Headers.GetValues("X-Amzn-Trace-Id");
+                            if (amznTraceIdValues != null && amznTraceIdValues.Count() > 0)
                             {
                                 // First throws if no value contains "Root=". That exception is
                                 // caught below, and the span still finishes.
-                                String axinHeaderValue = axinHeaderValues.First(x => x.Contains("Root="));
-                                if (!string.IsNullOrEmpty(axinHeaderValue))
+                                String amznTraceIdValue = amznTraceIdValues.First(x => x.Contains("Root="));
+                                if (!string.IsNullOrEmpty(amznTraceIdValue))
                                 {
-                                    axinHeaderValue = axinHeaderValue.Split(";").First(x => x.Contains("Root="));
-                                    if(!string.IsNullOrEmpty(axinHeaderValue))
+                                    amznTraceIdValue = amznTraceIdValue.Split(";").First(x => x.Contains("Root="));
+                                    if(!string.IsNullOrEmpty(amznTraceIdValue))
                                     {
                                         // Everything after the first "=" is kept. For example,
                                         // "Root=1-abc" gives "1-abc".
-                                        int index = axinHeaderValue.IndexOf("=");
-                                        string axinSpanId = axinHeaderValue.Substring(index + 1);
+                                        int index = amznTraceIdValue.IndexOf("=");
+                                        string rootTraceId = amznTraceIdValue.Substring(index + 1);
                                         // The trace-links tag may be absent; if so, a new list is
                                         // created and attached before the id is added.
                                         List<string> traceLinks = span.GetTag<List<string>>(CommonTags.TRACE_LINKS);
@@ -289,7 +289,7 @@ namespace Renmelor.Agent.Lambda.Instrumentation.HTTP
                                             traceLinks = new List<string>(1);
                                             span.SetTag(CommonTags.TRACE_LINKS, traceLinks);
                                         }
-                                        traceLinks.Add(axinSpanId);
+                                        traceLinks.Add(rootTraceId);
                                     }
                                 }
                             }

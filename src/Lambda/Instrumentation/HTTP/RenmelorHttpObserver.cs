@@ -73,11 +73,11 @@ namespace Renmelor.Agent.Lambda.Instrumentation.HTTP
                     return;
                 }
 
-                var activityId = _processor.ProcessRequest(request);
+                var spanId = _processor.ProcessRequest(request);
 
                 // Activity.Current is the Activity the HTTP handler started for this request, and
                 // the Stop event sees the same one, which is how the id reaches ProcessResponse.
-                Activity.Current.AddBaggage(ACTIVITY_BAGGAGE_KEY, activityId);
+                Activity.Current.AddBaggage(ACTIVITY_BAGGAGE_KEY, spanId);
             }
             else if (value.Key == "System.Net.Http.HttpRequestOut.Stop" && IsContainsProperty(value.Value, "Response"))
             {
@@ -87,8 +87,8 @@ namespace Renmelor.Agent.Lambda.Instrumentation.HTTP
                     return;
                 }
 
-                var activityId = Activity.Current.GetBaggageItem(ACTIVITY_BAGGAGE_KEY);
-                _processor.ProcessResponse(response, activityId);
+                var spanId = Activity.Current.GetBaggageItem(ACTIVITY_BAGGAGE_KEY);
+                _processor.ProcessResponse(response, spanId);
             }
             else if (value.Key == "System.Net.Http.Exception" && IsContainsProperty(value.Value, "Exception"))
             {
@@ -103,8 +103,8 @@ namespace Renmelor.Agent.Lambda.Instrumentation.HTTP
                     }
                 }
                 var exception = ResolveProperty<Exception>(value.Value, "Exception");
-                var activityId = Activity.Current.GetBaggageItem(ACTIVITY_BAGGAGE_KEY);
-                _processor.ProcessError(exception, activityId);
+                var spanId = Activity.Current.GetBaggageItem(ACTIVITY_BAGGAGE_KEY);
+                _processor.ProcessError(exception, spanId);
             }
         }
 
